@@ -1,0 +1,192 @@
+using System;
+using System.Drawing;
+using System.Drawing.Imaging;
+using System.IO;
+using System.Runtime.InteropServices;
+using Microsoft.Win32;
+using Privibex.Shell;
+using ShellLib;
+using Xunit;
+
+// The tests share the settings under HKCU\Software\Image Right.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace ImageProcess.Tests
+{
+    public class RatingColumnHandlerTests : IDisposable
+    {
+        const int idCmdFirst = 100;
+        private readonly string dir = Path.Combine(Path.GetTempPath(), "ImageProcess.Tests-" + Guid.NewGuid().ToString("N"));
+
+        public RatingColumnHandlerTests()
+        {
+            Directory.CreateDirectory(dir);
+            SetSettings(80, 0, 90);
+        }
+
+        public void Dispose()
+        {
+            Directory.Delete(dir, true);
+        }
+
+        // Image Right's options dialog writes these DWORDs.
+        static void SetSettings(int appResize, int appResizeMethod, int appSaveQuality)
+        {
+            using (RegistryKey key = Registry.CurrentUser.CreateSubKey("Software\\Image Right"))
+            {
+                key.SetValue("appResize", appResize, RegistryValueKind.DWord);
+                key.SetValue("appResizeMethod", appResizeMethod, RegistryValueKind.DWord);
+                key.SetValue("appSaveQuality", appSaveQuality, RegistryValueKind.DWord);
+            }
+        }
+
+        string MakeImage(string name, int width, int height, ImageFormat format)
+        {
+            string path = Path.Combine(dir, name);
+            using (Bitmap bmp = new Bitmap(width, height))
+            {
+                Random random = new Random(width * height);
+                for (int y = 0; y < height; y++)
+                    for (int x = 0; x < width; x++)
+                        bmp.SetPixel(x, y, Color.FromArgb(200 + random.Next(56), random.Next(80), random.Next(80)));
+                bmp.Save(path, format);
+            }
+            return path;
+        }
+
+        // Explorer's part: hand the selection over, build the menu, then invoke the item.
+        static RatingColumnHandler Select(params string[] files)
+        {
+            RatingColumnHandler handler = new RatingColumnHandler();
+            IntPtr dataObject = Marshal.GetIUnknownForObject(new DropDataObject(files));
+            ((IShellExtInit)handler).Initialize(IntPtr.Zero, dataObject, 0);
+            Marshal.Release(dataObject);
+            return handler;
+        }
+
+        static void Invoke(RatingColumnHandler handler, int verb)
+        {
+            ((IContextMenu)handler).QueryContextMenu(Helpers.CreatePopupMenu(), 0, idCmdFirst, idCmdFirst + 100, CMF.CMF_NORMAL);
+            IntPtr pici = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(INVOKECOMMANDINFO)));
+            INVOKECOMMANDINFO info = new INVOKECOMMANDINFO();
+            info.verb = (IntPtr)verb;
+            Marshal.StructureToPtr(info, pici, false);
+            ((IContextMenu)handler).InvokeCommand(pici);
+            Marshal.FreeHGlobal(pici);
+        }
+
+        static Bitmap Load(string path)
+        {
+            Bitmap bmp = new Bitmap(path);
+            Assert.Equal(ImageFormat.Jpeg.Guid, bmp.RawFormat.Guid);
+            return bmp;
+        }
+
+        [Fact]
+        public void Column_IndexZeroIsImageProcess_OthersAreNot()
+        {
+            RatingColumnHandler handler = new RatingColumnHandler();
+            SHCOLUMNINFO info;
+
+            Assert.Equal(0, handler.Initialize(new LPCSHCOLUMNINIT()));
+            Assert.Equal(0, handler.GetColumnInfo(0, out info));
+            Assert.Equal("Image Process", info.wszTitle);
+            Assert.Equal("Image Process ShellEX for Image Right", info.wszDescription);
+            Assert.Equal(typeof(RatingColumnHandler).GUID, info.scid.fmtid);
+            Assert.Equal(SHCOLSTATE.TYPE_STR, info.csFlags);
+            Assert.Equal(1, handler.GetColumnInfo(1, out info));
+        }
+
+        [Fact]
+        public void Menu_AddsSubmenuWithSixCommands()
+        {
+            HMenu menu = Helpers.CreatePopupMenu();
+            Helpers.AppendMenu(menu, MFMENU.MF_UNCHECKED, (IntPtr)1, "Open");
+
+            int result = ((IContextMenu)Select(MakeImage("a.jpg", 8, 8, ImageFormat.Jpeg))).QueryContextMenu(menu, 0, idCmdFirst, idCmdFirst + 100, CMF.CMF_NORMAL);
+
+            Assert.Equal(7, result);
+            MenuItem popup = menu.items[1];
+            Assert.Equal("이미지 처리", popup.text);
+            Assert.Equal(new[] { "50% 리사이즈", "60% 리사이즈", "70% 리사이즈", "미리 설정한 비율 : 80% 리사이즈", "BMP/PNG/GIF --------> JPG 변환", "그레이스케일 변환" },
+                         popup.subMenu.items.ConvertAll(item => item.text));
+            Assert.Equal(new[] { 101, 102, 103, 104, 105, 106 }, popup.subMenu.items.ConvertAll(item => (int)item.id));
+        }
+
+        [Theory]
+        [InlineData(CMF.CMF_DEFAULTONLY, false)]
+        [InlineData(CMF.CMF_DEFAULTONLY | CMF.CMF_EXPLORE, true)]
+        public void Menu_OnlyForAFullMenuOrExplore(CMF flags, bool added)
+        {
+            HMenu menu = Helpers.CreatePopupMenu();
+
+            int result = ((IContextMenu)Select(MakeImage("a.jpg", 8, 8, ImageFormat.Jpeg))).QueryContextMenu(menu, 0, idCmdFirst, idCmdFirst + 100, flags);
+
+            Assert.Equal(added ? 7 : 1, result);
+            Assert.Equal(added ? 1 : 0, menu.items.Count);
+        }
+
+        [Theory]
+        [InlineData(1, "_re50.jpg", 50, 25)]
+        [InlineData(2, "_re60.jpg", 60, 30)]
+        [InlineData(3, "_re70.jpg", 70, 35)]
+        [InlineData(4, "_resized.jpg", 80, 40)]
+        public void Resize_WritesJpgBesideEachFile(int verb, string suffix, int width, int height)
+        {
+            string first = MakeImage("photo.jpg", 101, 51, ImageFormat.Jpeg);
+            string second = MakeImage("PHOTO2.JPG", 101, 51, ImageFormat.Jpeg);
+
+            Invoke(Select(first, second), verb);
+
+            foreach (string name in new[] { "photo", "PHOTO2" })
+                using (Bitmap bmp = Load(Path.Combine(dir, name + suffix)))
+                    Assert.Equal(new Size(width, height), bmp.Size);
+        }
+
+        [Fact]
+        public void Convert_BmpPngGifToJpgOfTheSameSize()
+        {
+            string[] files = { MakeImage("b.bmp", 30, 20, ImageFormat.Bmp), MakeImage("p.png", 31, 21, ImageFormat.Png), MakeImage("g.gif", 32, 22, ImageFormat.Gif) };
+
+            Invoke(Select(files), 5);
+
+            for (int i = 0; i < files.Length; i++)
+                using (Bitmap bmp = Load(Path.ChangeExtension(files[i], null) + "_converted.jpg"))
+                    Assert.Equal(new Size(30 + i, 20 + i), bmp.Size);
+        }
+
+        [Fact]
+        public void Grayscale_WritesJpgWithEqualChannels()
+        {
+            Invoke(Select(MakeImage("c.jpg", 40, 30, ImageFormat.Jpeg)), 6);
+
+            using (Bitmap bmp = Load(Path.Combine(dir, "c_grayscale.jpg")))
+            {
+                Assert.Equal(new Size(40, 30), bmp.Size);
+                for (int y = 0; y < bmp.Height; y += 5)
+                    for (int x = 0; x < bmp.Width; x += 5)
+                    {
+                        Color c = bmp.GetPixel(x, y);
+                        Assert.InRange(c.R - c.G, -2, 2);
+                        Assert.InRange(c.B - c.G, -2, 2);
+                    }
+            }
+        }
+
+        [Fact]
+        public void SaveQuality_ReachesTheEncoder()
+        {
+            string file = MakeImage("q.jpg", 200, 200, ImageFormat.Jpeg);
+            string output = Path.Combine(dir, "q_re50.jpg");
+
+            SetSettings(80, 0, 100);
+            Invoke(Select(file), 1);
+            long high = new FileInfo(output).Length;
+            SetSettings(80, 0, 10);
+            Invoke(Select(file), 1);
+            long low = new FileInfo(output).Length;
+
+            Assert.True(low * 2 < high, "quality 10 gave " + low + " bytes, quality 100 " + high);
+        }
+    }
+}
