@@ -656,7 +656,7 @@ namespace Privibex.Shell
                 RegistryKey rmenuKey;
                 rmenuKey = Registry.ClassesRoot.OpenSubKey(shellExtKey, true);
 
-                RegistryKey key = rmenuKey.OpenSubKey(friendlyName);
+                RegistryKey key = rmenuKey.OpenSubKey(friendlyName, true);
                 if (key == null)
                 {
                     key = rmenuKey.CreateSubKey(friendlyName);
@@ -675,7 +675,7 @@ namespace Privibex.Shell
                 RegistryKey jpegChRegKey = Registry.ClassesRoot.OpenSubKey(@"Folder\shellex\ColumnHandlers", true);
 
 
-                RegistryKey regKey = jpegChRegKey.OpenSubKey(regPath);
+                RegistryKey regKey = jpegChRegKey.OpenSubKey(regPath, true);
                 if (regKey == null)
                 {
                     regKey = jpegChRegKey.CreateSubKey(regPath);
