@@ -685,6 +685,22 @@ namespace Privibex.Shell
 
                 regKey.Close();
 
+
+                //
+                // Write the default settings of Image Right when there are none
+                //
+
+                RegistryKey settingsKey = Registry.CurrentUser.OpenSubKey("Software\\Image Right");
+                if (settingsKey == null)
+                {
+                    settingsKey = Registry.CurrentUser.CreateSubKey("Software\\Image Right");
+                    settingsKey.SetValue("appResize", 80);
+                    settingsKey.SetValue("appResizeMethod", 0);
+                    settingsKey.SetValue("appSaveQuality", 90);
+                }
+
+                settingsKey.Close();
+
             }
             catch (Exception ex)
             {

@@ -2,6 +2,7 @@ using System;
 using System.Drawing;
 using System.Drawing.Imaging;
 using System.IO;
+using System.Reflection;
 using System.Runtime.InteropServices;
 using Microsoft.Win32;
 using Privibex.Shell;
@@ -80,6 +81,45 @@ namespace ImageProcess.Tests
             Bitmap bmp = new Bitmap(path);
             Assert.Equal(ImageFormat.Jpeg.Guid, bmp.RawFormat.Guid);
             return bmp;
+        }
+
+        // regasm's part: it calls the function that carries the attribute.
+        static void CallRegistrationFunction(Type attribute)
+        {
+            foreach (MethodInfo method in typeof(RatingColumnHandler).GetMethods(BindingFlags.Static | BindingFlags.NonPublic | BindingFlags.Public))
+                if (method.IsDefined(attribute, false))
+                    method.Invoke(null, new object[] { @"HKEY_CLASSES_ROOT\CLSID\{" + typeof(RatingColumnHandler).GUID + "}" });
+        }
+
+        [Fact]
+        public void Register_WritesHandlerKeysAndMissingSettings_UnregisterRemovesThem()
+        {
+            string clsid = "{" + typeof(RatingColumnHandler).GUID + "}";
+            string menuHandler = @"*\shellex\ContextMenuHandlers\Image Process";
+            string columnHandler = @"Folder\shellex\ColumnHandlers\" + clsid;
+            Registry.ClassesRoot.CreateSubKey(@"*\shellex\ContextMenuHandlers").Close();
+            Registry.ClassesRoot.CreateSubKey(@"Folder\shellex\ColumnHandlers").Close();
+            Registry.ClassesRoot.DeleteSubKey(menuHandler, false);
+            Registry.ClassesRoot.DeleteSubKey(columnHandler, false);
+            Registry.CurrentUser.DeleteSubKeyTree("Software\\Image Right", false);
+
+            CallRegistrationFunction(typeof(ComRegisterFunctionAttribute));
+
+            Assert.Equal(clsid, Registry.ClassesRoot.OpenSubKey(menuHandler).GetValue(""));
+            Assert.Equal("Image Process", Registry.ClassesRoot.OpenSubKey(columnHandler).GetValue(""));
+            RegistryKey settings = Registry.CurrentUser.OpenSubKey("Software\\Image Right");
+            Assert.Equal(new object[] { 80, 0, 90 }, new[] { settings.GetValue("appResize"), settings.GetValue("appResizeMethod"), settings.GetValue("appSaveQuality") });
+
+            // Registering again, over the menu handler key that is there.
+            SetSettings(55, 1, 70);
+            Registry.ClassesRoot.DeleteSubKey(columnHandler);
+            CallRegistrationFunction(typeof(ComRegisterFunctionAttribute));
+            Assert.Equal(55, Registry.CurrentUser.OpenSubKey("Software\\Image Right").GetValue("appResize"));
+            Assert.NotNull(Registry.ClassesRoot.OpenSubKey(columnHandler));
+
+            CallRegistrationFunction(typeof(ComUnregisterFunctionAttribute));
+            Assert.Null(Registry.ClassesRoot.OpenSubKey(menuHandler));
+            Assert.Null(Registry.ClassesRoot.OpenSubKey(columnHandler));
         }
 
         [Fact]
