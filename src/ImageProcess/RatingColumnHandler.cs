@@ -23,7 +23,7 @@ namespace Privibex.Shell
     {
         const int S_OK = 0;
         const int S_FALSE = 1;
-        private int OptResizePer = (int)(Microsoft.Win32.Registry.CurrentUser.OpenSubKey("Software\\Image Right", true).GetValue("appResize"));
+        private int OptResizePer = (int)(Microsoft.Win32.Registry.CurrentUser.OpenSubKey("Software\\Image Right", true)?.GetValue("appResize") ?? 80);
 
         /// <summary>
         /// The dataobject from which we get the data.
@@ -129,9 +129,9 @@ namespace Privibex.Shell
                 
                 //사용자 설정 - 임의 % 리사이즈 + 알고리즘 + 품질설정
 
-                int appResize = Convert.ToInt32(Microsoft.Win32.Registry.CurrentUser.OpenSubKey("Software\\Image Right", true).GetValue("appResize"));
-                int appResizeMethod = (int)(Microsoft.Win32.Registry.CurrentUser.OpenSubKey("Software\\Image Right", true).GetValue("appResizeMethod"));
-                int appSaveQuality = (int)(Microsoft.Win32.Registry.CurrentUser.OpenSubKey("Software\\Image Right", true).GetValue("appSaveQuality"));
+                int appResize = Convert.ToInt32(Microsoft.Win32.Registry.CurrentUser.OpenSubKey("Software\\Image Right", true)?.GetValue("appResize") ?? 80);
+                int appResizeMethod = (int)(Microsoft.Win32.Registry.CurrentUser.OpenSubKey("Software\\Image Right", true)?.GetValue("appResizeMethod") ?? 0);
+                int appSaveQuality = (int)(Microsoft.Win32.Registry.CurrentUser.OpenSubKey("Software\\Image Right", true)?.GetValue("appSaveQuality") ?? 90);
 
                 switch ((uint)cmdInfo.verb)
                 {

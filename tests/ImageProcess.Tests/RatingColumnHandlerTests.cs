@@ -184,6 +184,18 @@ namespace ImageProcess.Tests
         }
 
         [Fact]
+        public void NoSettings_CommandsUseTheRegistrationDefaults()
+        {
+            string file = MakeImage("photo.jpg", 101, 51, ImageFormat.Jpeg);
+            Registry.CurrentUser.DeleteSubKeyTree("Software\\Image Right", false);
+
+            Invoke(Select(file), 4);
+
+            using (Bitmap bmp = Load(Path.Combine(dir, "photo_resized.jpg")))
+                Assert.Equal(new Size(80, 40), bmp.Size);
+        }
+
+        [Fact]
         public void Convert_BmpPngGifToJpgOfTheSameSize()
         {
             string[] files = { MakeImage("b.bmp", 30, 20, ImageFormat.Bmp), MakeImage("p.png", 31, 21, ImageFormat.Png), MakeImage("g.gif", 32, 22, ImageFormat.Gif) };
