@@ -435,6 +435,7 @@ namespace Privibex.Shell
 
                                 bmpResized = new Bitmap(lowWid, lowHei);
                                 gfnResized = Graphics.FromImage(bmpResized);
+                                gfnResized.Clear(Color.White);
                                 
                                 if (appResizeMethod == 0)
                                 {
@@ -475,6 +476,7 @@ namespace Privibex.Shell
 
                                 bmpResized = new Bitmap(lowWid, lowHei);
                                 gfnResized = Graphics.FromImage(bmpResized);
+                                gfnResized.Clear(Color.White);
                                 
                                 if (appResizeMethod == 0)
                                 {

@@ -208,6 +208,29 @@ namespace ImageProcess.Tests
         }
 
         [Fact]
+        public void Convert_TransparentAreasBecomeWhite()
+        {
+            string png = Path.Combine(dir, "t.png");
+            using (Bitmap bmp = new Bitmap(2, 1))
+            {
+                bmp.SetPixel(0, 0, Color.Blue);
+                bmp.Save(png, ImageFormat.Png);
+            }
+            // A 2x1 GIF89a: a blue pixel, then one of the transparent colour (GDI+ writes no transparency to a GIF).
+            string gif = Path.Combine(dir, "u.gif");
+            File.WriteAllBytes(gif, Convert.FromBase64String("R0lGODlhAgABAIAAAAAA/wAAACH5BAEAAAEALAAAAAACAAEAAAICRAoAOw=="));
+
+            Invoke(Select(png, gif), 5);
+
+            foreach (string name in new[] { "t", "u" })
+                using (Bitmap bmp = Load(Path.Combine(dir, name + "_converted.jpg")))
+                {
+                    Color c = bmp.GetPixel(1, 0);
+                    Assert.True(c.R > 200 && c.G > 200 && c.B > 200, name + ": " + c);
+                }
+        }
+
+        [Fact]
         public void Grayscale_WritesJpgWithEqualChannels()
         {
             Invoke(Select(MakeImage("c.jpg", 40, 30, ImageFormat.Jpeg)), 6);
