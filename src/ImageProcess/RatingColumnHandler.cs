@@ -616,7 +616,7 @@ namespace Privibex.Shell
 
                   // prepare to get the clipboard data from the IDataObject instance
                   ShellLib.FORMATETC fmt = new ShellLib.FORMATETC();
-                  fmt.cfFormat = (CLIPFORMAT)ShellLib.CLIPFORMAT.CF_HDROP;        // we want to get a list of the files that the user selected from CF_HDROP
+                  fmt.cfFormat = ShellLib.CLIPFORMAT.CF_HDROP;        // we want to get a list of the files that the user selected from CF_HDROP
                   fmt.ptd = 0;
                   fmt.dwAspect = ShellLib.DVASPECT.DVASPECT_CONTENT;
                   fmt.lindex = -1;
