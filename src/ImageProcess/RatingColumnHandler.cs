@@ -633,7 +633,7 @@ namespace Privibex.Shell
             {
             
             }
-            return 0;
+            return S_OK;
         }
 
         #endregion
