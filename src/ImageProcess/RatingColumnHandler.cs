@@ -674,13 +674,13 @@ namespace Privibex.Shell
                 // Register a new Column Handler for all Folders
                 //
 
-                RegistryKey jpegChRegKey = Registry.ClassesRoot.OpenSubKey(@"Folder\shellex\ColumnHandlers", true);
+                RegistryKey chRegKey = Registry.ClassesRoot.OpenSubKey(@"Folder\shellex\ColumnHandlers", true);
 
 
-                RegistryKey regKey = jpegChRegKey.OpenSubKey(regPath, true);
+                RegistryKey regKey = chRegKey.OpenSubKey(regPath, true);
                 if (regKey == null)
                 {
-                    regKey = jpegChRegKey.CreateSubKey(regPath);
+                    regKey = chRegKey.CreateSubKey(regPath);
                 }
 
                 regKey.SetValue("", "Image Process");
